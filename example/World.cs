@@ -141,7 +141,7 @@ namespace BetterTraders.Example
 
         public ItemDrop ItemOf(string name) => Db.GetItemPrefab(name).GetComponent<ItemDrop>();
 
-        private ItemDrop.ItemData.SharedData Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
+        public ItemDrop.ItemData.SharedData Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
         {
             var prefab = new GameObject(name);
             var shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
@@ -157,7 +157,7 @@ namespace BetterTraders.Example
             return shared;
         }
 
-        private static void Food(ItemDrop.ItemData.SharedData shared, float health, float stamina, float seconds)
+        public static void Food(ItemDrop.ItemData.SharedData shared, float health, float stamina, float seconds)
         {
             shared.m_food = health;
             shared.m_foodStamina = stamina;
@@ -166,7 +166,7 @@ namespace BetterTraders.Example
 
         private GameObject Prefab(string name) => Db.GetItemPrefab(name);
 
-        private GameObject Prefab(GameObject prefab)
+        public GameObject Prefab(GameObject prefab)
         {
             Scene.m_prefabs.Add(prefab);
             return prefab;
@@ -174,14 +174,14 @@ namespace BetterTraders.Example
 
         private DropTable.DropData Drop(string name) => new DropTable.DropData { m_item = Prefab(name) };
 
-        private GameObject Source(string name, Heightmap.Biome biome)
+        public GameObject Source(string name, Heightmap.Biome biome)
         {
             var prefab = Prefab(new GameObject(name));
             Zone.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_prefab = prefab, m_biome = biome });
             return prefab;
         }
 
-        private void Recipe(string item, int amount, params (string name, int amount, int perLevel)[] resources)
+        public void Recipe(string item, int amount, params (string name, int amount, int perLevel)[] resources)
         {
             var recipe = new Recipe { m_item = ItemOf(item), m_amount = amount, m_resources = new Piece.Requirement[resources.Length] };
             for (int i = 0; i < resources.Length; i++)
@@ -191,7 +191,7 @@ namespace BetterTraders.Example
             Db.m_recipes.Add(recipe);
         }
 
-        private Trader MakeTrader(string prefab, string name, params (string item, int stack, int price, string key)[] wares)
+        public Trader MakeTrader(string prefab, string name, params (string item, int stack, int price, string key)[] wares)
         {
             var body = new GameObject(prefab);
             body.AddComponent<ZNetView>();
