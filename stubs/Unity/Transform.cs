@@ -172,8 +172,6 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-
         public void SetAsFirstSibling()
         {
             if (parentTransform != null)

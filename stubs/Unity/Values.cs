@@ -274,8 +274,6 @@ namespace UnityEngine
 
         public static float Abs(float f) => Math.Abs(f);
 
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp(t, 0f, 1f);
-
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 
         public static int FloorToInt(float f) => (int)Math.Floor(f);
