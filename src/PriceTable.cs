@@ -120,6 +120,7 @@ namespace BetterTraders
         internal static void Clear()
         {
             purchases = null;
+            conversions = null;
             tiersFor = null;
             tierCache = null;
             bossKeyCache = null;
@@ -718,7 +719,7 @@ namespace BetterTraders
 
         private static List<Conversion> Conversions()
         {
-            // The list is cached until FindValues sets it to null.
+            // The list is cached until Clear or FindValues sets it to null.
             if (conversions != null) return conversions;
             conversions = new List<Conversion>();
             foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
