@@ -77,7 +77,8 @@ namespace BetterTraders.Example
             Frame();
             Coins();
 
-            Console.WriteLine("\n== Buying the last row ==");
+            var last = world.Store.m_listRoot.GetChild(world.Store.m_listRoot.childCount - 1);
+            Console.WriteLine("\n== Buying " + Text(last, "name") + " for " + Text(last, "price") + " ==");
             world.Store.SelectItem(world.Store.m_listRoot.childCount - 2);
             world.Store.m_buyButton.onClick.Invoke();
             Frame();

@@ -79,21 +79,6 @@ public class Inventory
         return last;
     }
 
-    // Puts a whole stack in: at its m_gridPos when that cell is in the grid and free, else in the
-    // first free cell; false when the grid is full.
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        Vector2i pos = item.m_gridPos;
-        if (pos.x < 0 || pos.y < 0 || pos.x >= m_width || pos.y >= m_height || ItemAt(pos.x, pos.y) != null)
-        {
-            if (FreeCellCount() == 0) return false;
-            item.m_gridPos = FirstFreeCell();
-        }
-        m_inventory.Add(item);
-        Changed();
-        return true;
-    }
-
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
