@@ -119,10 +119,6 @@ public class ItemDrop : MonoBehaviour
                 if (shared.m_foodEitr > 0f) text.Append("\nEitr: ").Append(shared.m_foodEitr.ToString("0", culture));
                 text.Append("\nDuration: ").Append((shared.m_foodBurnTime / 60f).ToString("0", culture)).Append("m");
             }
-            if (worldLevel > 0f)
-            {
-                text.Append("\nWorld level: ").Append(worldLevel.ToString("0", culture));
-            }
             return text.ToString();
         }
     }
