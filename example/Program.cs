@@ -55,6 +55,8 @@ namespace BetterTraders.Example
             world.Give("Wood", 20, 3, 1);
             world.Give("CookedMeat", 5, 4, 1);
             var chest = world.Give("chest_hildir1", 1, 5, 1);
+            // The bottom row, where Jatify's bars and Azu's equipment row sit.
+            world.Give("Tin", 5, 0, 3);
             world.Give("Coins", 300, 7, 3);
 
             Console.WriteLine("\n== Haldor's shop ==");
@@ -66,10 +68,12 @@ namespace BetterTraders.Example
             Rows(Utils.FindChild(panel, world.Store.m_listRoot.name));
 
             Console.WriteLine("\n== Hovering the first row ==");
-            Utils.FindChild(panel, "Offer_0").GetComponent<IPointerEnterHandler>()?.OnPointerEnter(new PointerEventData());
+            var first = Utils.FindChild(panel, "Offer_0");
+            first.GetComponent<IPointerEnterHandler>()?.OnPointerEnter(new PointerEventData());
             Frame();
+            // Without Jatify the panel shows its own tooltip; with it, the row's tooltip holds what Jatify's item tip shows.
             var tooltip = GameObject.Find("BetterTraders_Tooltip");
-            Console.WriteLine(tooltip != null ? Utils.FindChild(tooltip.transform, "Text").GetComponent<TMP_Text>().text : "(Jatify's item tip)");
+            Console.WriteLine(tooltip != null ? Utils.FindChild(tooltip.transform, "Text").GetComponent<TMP_Text>().text : Localization.instance.Localize(first.GetComponent<UITooltip>().m_text));
 
             Console.WriteLine("\n== Selling the first row ==");
             Coins();
