@@ -59,8 +59,7 @@ namespace BetterTraders
                 if (getter != null)
                     jatifyStart = (Func<int>) Delegate.CreateDelegate(typeof(Func<int>), getter);
             }
-            // Azu is bound only when Jatify's getter isn't available.
-            if (jatifyStart != null) return;
+            // Azu is bound as well: FirstBarRow falls back to it once Jatify's getter throws.
 
             // AzuEPI's API is found through the plugin's own assembly.
             if (!Chainloader.PluginInfos.TryGetValue(AzuGuid, out PluginInfo azu) || azu.Instance == null) return;
