@@ -155,13 +155,13 @@ public class BetterTradersPlugin : BaseUnityPlugin
 
         // Bound with Config.Bind rather than BindShared, because it is handed to the sync as the
         // locking entry instead of as a synced value.
-        var serverSync = Config.Bind("General", "Lock Configuration", true,
+        var lockConfiguration = Config.Bind("General", "Lock Configuration", true,
             "If on, the configuration is locked and can be changed by server admins only. Requires ConditionalConfigSync.");
         if (configSyncAvailable)
         {
             // Initialize has already run at this point, so the cast inside AddLockingConfigEntry
             // finds a ConfigSync object.
-            ConfigSyncCompat.AddLockingConfigEntry(serverSync);
+            ConfigSyncCompat.AddLockingConfigEntry(lockConfiguration);
         }
 
         // When this is off, IsHaldor, IsHildir and IsWitch all return false whatever the trader
@@ -327,7 +327,7 @@ public class BetterTradersPlugin : BaseUnityPlugin
             "Prefab name of Hildir. Several can be listed, separated by commas.");
         HildirChestPrices = BindShared("Hildir", "ChestPrices", "chest_hildir1=100,chest_hildir2=200,chest_hildir3=300",
             "Comma separated ChestPrefab=coins pairs. A chest that isn't listed sells for " +
-            100.ToString() + " coins.");
+            HildirChestPatch.DefaultChestPrice + " coins.");
         HildirHasCoins = BindShared("Hildir", "HasCoins", true,
             "Hildir only has so many coins to pay for the valuables and chests you sell her, like Haldor. " +
             "Buying from her gives her your coins. She starts with, gains and tops back up to the amounts under Trader Coins.");

@@ -97,7 +97,6 @@ namespace BetterTraders
                     BetterTradersPlugin.Log.LogWarning("Hildir couldn't react to the sale: " + ex.Message);
                 }
 
-                __result = true;
                 return false;
             }
 

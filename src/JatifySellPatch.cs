@@ -31,7 +31,7 @@ namespace BetterTraders
                     ? AccessTools.Method(window, SellMethod, new[] { typeof(StoreGui), typeof(ItemData) })
                     : null;
                 if (sell == null) return;
-                new Harmony("com.drabevex.bettertraders").Patch(sell,
+                new Harmony(BetterTradersPlugin.Guid).Patch(sell,
                     prefix: new HarmonyMethod(typeof(JatifySellPatch), nameof(Prefix)),
                     postfix: new HarmonyMethod(typeof(JatifySellPatch), nameof(Postfix)));
             }
