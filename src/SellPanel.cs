@@ -256,8 +256,8 @@ namespace BetterTraders
             Transform copy = root.transform;
             listRoot = Twin(copy, original, gui.m_listRoot) as RectTransform;
             Transform buyButton = Twin(copy, original, gui.m_buyButton.transform);
-            Transform optional = gui.m_sellButton != null ? Twin(copy, original, gui.m_sellButton.transform) : null;
-            Transform optionalCoins = gui.m_coinText != null ? Twin(copy, original, gui.m_coinText.transform) : null;
+            Transform copiedSellButton = gui.m_sellButton != null ? Twin(copy, original, gui.m_sellButton.transform) : null;
+            Transform copiedCoinText = gui.m_coinText != null ? Twin(copy, original, gui.m_coinText.transform) : null;
 
             if (listRoot == null || buyButton == null)
             {
@@ -316,29 +316,29 @@ namespace BetterTraders
             }
 
             // Haldor's own sell button is hidden, with its container when it holds nothing else.
-            if (optional != null)
+            if (copiedSellButton != null)
             {
                 // The parent is hidden only when this button is the only button in it and it is
                 // not the window itself; otherwise only the button is hidden.
-                GameObject strip = optional.parent != null && optional.parent != copy &&
-                                   optional.parent.GetComponentsInChildren<Button>(true).Length == 1
-                    ? optional.parent.gameObject
-                    : optional.gameObject;
+                GameObject strip = copiedSellButton.parent != null && copiedSellButton.parent != copy &&
+                                   copiedSellButton.parent.GetComponentsInChildren<Button>(true).Length == 1
+                    ? copiedSellButton.parent.gameObject
+                    : copiedSellButton.gameObject;
                 strip.SetActive(false);
             }
 
             // The coin counter is hidden, with its container when it holds nothing else.
-            coinText = optionalCoins != null ? optionalCoins.GetComponent<TMP_Text>() : null;
-            if (optionalCoins != null)
+            coinText = copiedCoinText != null ? copiedCoinText.GetComponent<TMP_Text>() : null;
+            if (copiedCoinText != null)
             {
-                Transform counter = optionalCoins.parent;
+                Transform counter = copiedCoinText.parent;
                 // The container is hidden only when it is not the window, does not hold the list,
                 // has no buttons and has this text as its only text.
                 GameObject strip = counter != null && counter != copy && !listRoot.IsChildOf(counter)
                     && counter.GetComponentsInChildren<Button>(true).Length == 0
                     && counter.GetComponentsInChildren<TMP_Text>(true).Length == 1
                     ? counter.gameObject
-                    : optionalCoins.gameObject;
+                    : copiedCoinText.gameObject;
                 strip.SetActive(false);
             }
 
@@ -369,16 +369,16 @@ namespace BetterTraders
 
             if (JatifyCompat.Loaded)
             {
-                if (sellButton.transform is RectTransform buttons)
+                if (sellButton.transform is RectTransform buttonRect)
                 {
                     // With Jatify, the button is lowered by 16 units and the window is made 60
                     // units wider, 30 on each side.
-                    buttons.anchoredPosition -= new Vector2(0f, 16f);
+                    buttonRect.anchoredPosition -= new Vector2(0f, JatifyCompat.SellButtonDrop);
                 }
 
                 JatifyCompat.MoveToJatify(root.transform, original);
 
-                Widen((RectTransform)root.transform, 60f);
+                Widen((RectTransform)root.transform, JatifyCompat.ExtraWidth);
             }
 
             JatifyStyle.Skin(root, VisiblePanel((RectTransform)root.transform));
@@ -619,24 +619,24 @@ namespace BetterTraders
 
             // Each edge moves by a mix of both offsets, because moving an offset also moves the
             // pivot, and the scale stretches the part on either side of it. High edge change =
-            // m1y*high + my1*low; low edge change = m2y*high + mx2*low. The lines below solve
-            // these two equations by Cramer's rule.
-            float m1y = pivot + (1f - pivot) * scale;
-            float my1 = (1f - pivot) * (1f - scale);
-            float m2y = pivot * (1f - scale);
-            float mx2 = 1f - pivot + pivot * scale;
+            // highFromHigh*high + highFromLow*low; low edge change = lowFromHigh*high +
+            // lowFromLow*low. The lines below solve these two equations by Cramer's rule.
+            float highFromHigh = pivot + (1f - pivot) * scale;
+            float highFromLow = (1f - pivot) * (1f - scale);
+            float lowFromHigh = pivot * (1f - scale);
+            float lowFromLow = 1f - pivot + pivot * scale;
 
             // This works out to the scale itself. At scale 1 the offsets equal the edge changes.
             // At pivot 0.5 and scale 0.5, raising only the high edge by 1 gives high 1.5 and low
             // -0.5. A scale near zero cannot be solved and is refused.
-            float det = m1y * mx2 - my1 * m2y;
+            float det = highFromHigh * lowFromLow - highFromLow * lowFromHigh;
             if (Mathf.Abs(det) < SmallestDeterminant)
             {
                 return false;
             }
 
-            highOffset = (highEdgeChange * mx2 - my1 * lowEdgeChange) / det;
-            lowOffset = (m1y * lowEdgeChange - m2y * highEdgeChange) / det;
+            highOffset = (highEdgeChange * lowFromLow - highFromLow * lowEdgeChange) / det;
+            lowOffset = (highFromHigh * lowEdgeChange - lowFromHigh * highEdgeChange) / det;
             return true;
         }
 
@@ -839,7 +839,7 @@ namespace BetterTraders
                 return 0f;
             }
 
-            return owner.m_itemSpacing + (JatifyCompat.Loaded ? 24f : 0f);
+            return owner.m_itemSpacing + (JatifyCompat.Loaded ? JatifyCompat.RowExtraHeight : 0f);
         }
 
         private static void BuildRow(Offer offer, int index, float spacing)
@@ -940,11 +940,10 @@ namespace BetterTraders
             Button button = element.GetComponent<Button>();
             if (button != null)
             {
-                int captured = index;
                 // A new event replaces the template's, so no copied listener fires alongside
                 // Select.
                 button.onClick = new Button.ButtonClickedEvent();
-                button.onClick.AddListener(() => Select(captured));
+                button.onClick.AddListener(() => Select(index));
             }
         }
 
@@ -1007,7 +1006,6 @@ namespace BetterTraders
             }
 
             Trader trader = CurrentTrader(owner);
-            Character between = player;
             // The purse is checked before anything changes, so a refused sale leaves coins and
             // items untouched.
             if (!TraderPurse.CanPay(trader, price, player))
@@ -1020,8 +1018,8 @@ namespace BetterTraders
                 TraderPurse.Spend(trader, price);
             }
 
-            // Read before the item is removed; the coins are added with the same ownership flag.
-            bool wasPlayerOwned = inventory.ItemCheated(item.m_shared.m_name, -1, true);
+            // Read before the item is removed; the coins are added with the same cheated flag.
+            bool cheated = inventory.ItemCheated(item.m_shared.m_name, -1, true);
             // For example, a stack of 5 reads as "5x" followed by the item's name.
             string soldName = item.m_stack > 1 ? item.m_stack.ToString() + "x" + item.m_shared.m_name : item.m_shared.m_name;
 
@@ -1032,17 +1030,16 @@ namespace BetterTraders
 
             ItemDrop coinDrop = owner.m_coinPrefab;
             // The whole stack is sold for one price, paid as a stack of `price` coins.
-            inventory.AddItem(coinDrop.gameObject.name, price, coinDrop.m_itemData.m_quality, coinDrop.m_itemData.m_variant, 0L, "", wasPlayerOwned, false);
+            inventory.AddItem(coinDrop.gameObject.name, price, coinDrop.m_itemData.m_quality, coinDrop.m_itemData.m_variant, 0L, "", cheated, false);
 
             owner.m_sellEffects.Create(owner.transform.position, Quaternion.identity, null, 1f);
-            between.Message(MessageHud.MessageType.TopLeft,
+            player.Message(MessageHud.MessageType.TopLeft,
                 Localization.instance.Localize("$msg_sold", new string[] { soldName, price.ToString() }),
                 0, feedbackIcon);
 
-            Trader buyer = CurrentTrader(owner);
-            if (buyer != null)
+            if (trader != null)
             {
-                buyer.OnSold();
+                trader.OnSold();
             }
 
             // The list is rebuilt at once rather than on the next tick.
