@@ -271,7 +271,7 @@ namespace BetterTraders
                 var medium = Font(fontMedium);
                 var bold = Font(fontBold);
                 var title = TitleFont();
-                TMP_Text page = null;
+                TMP_Text titleLabel = null;
                 foreach (var text in root.GetComponentsInChildren<TMP_Text>(true))
                 {
                     if (!Mark(text))
@@ -292,16 +292,16 @@ namespace BetterTraders
                     // The strict > means the first of two equally sized labels stays the title.
                     // Only labels newly marked in this call take part, so a second Skin on the
                     // same dialog finds no title.
-                    if (page == null || text.fontSize > page.fontSize)
-                        page = text;
+                    if (titleLabel == null || text.fontSize > titleLabel.fontSize)
+                        titleLabel = text;
                 }
 
                 // The largest label outside a button is the title.
-                if (page != null)
+                if (titleLabel != null)
                 {
                     if (title != null)
-                        page.font = title;
-                    page.color = theme;
+                        titleLabel.font = title;
+                    titleLabel.color = theme;
                 }
 
                 foreach (var text in root.GetComponentsInChildren<Text>(true))
@@ -408,13 +408,13 @@ namespace BetterTraders
                 }
 
                 var theme = Colour("text", Color.white);
-                var bold = Font(fontMedium);
+                var medium = Font(fontMedium);
                 foreach (var text in row.GetComponentsInChildren<TMP_Text>(true))
                 {
                     if (!Mark(text))
                         continue;
-                    if (bold != null)
-                        text.font = bold;
+                    if (medium != null)
+                        text.font = medium;
                     // Only the bold bit is cleared; italic and other styles stay.
                     text.fontStyle &= ~FontStyles.Bold; // list rows read at Medium
                     text.color = Recolor(text.color, theme);
@@ -498,9 +498,9 @@ namespace BetterTraders
         /// <summary>Disables Jatify's ButtonTextColor components inside the target, so they do not repaint the label colours set here.</summary>
         private static void QuietTextColour(GameObject target)
         {
-            foreach (var behaviour in target.GetComponentsInChildren<Component>(true))
-                if (behaviour is Behaviour b && behaviour.GetType().Name == "ButtonTextColor")
-                    b.enabled = false;
+            foreach (var component in target.GetComponentsInChildren<Component>(true))
+                if (component is Behaviour behaviour && component.GetType().Name == "ButtonTextColor")
+                    behaviour.enabled = false;
         }
 
         private static void StylePanel(Image image, bool outer)

@@ -148,13 +148,13 @@ static class PurseLabel
         // The player's coin text together with its holder when that holder is
         // a widget of its own (no buttons, no other text, not the shop list),
         // else the text alone. The copy goes under the title's parent.
-        var coinsT = gui.m_coinText.transform;
-        var home = coinsT.parent;
+        var coinTransform = gui.m_coinText.transform;
+        var home = coinTransform.parent;
         var row = home != null && home != root && !gui.m_listRoot.IsChildOf(home) &&
                   home.GetComponentsInChildren<Button>(true).Length == 0 &&
                   home.GetComponentsInChildren<TMP_Text>(true).Length == 1
             ? home
-            : coinsT;
+            : coinTransform;
         playerCoins = row;
 
         // World position is kept, so the copy starts where the original was until it is placed.
@@ -226,11 +226,11 @@ static class PurseLabel
 
         // Rebuilds the mesh so textBounds matches the current text in this frame.
         title.ForceMeshUpdate();
-        var last = title.textBounds;
+        var bounds = title.textBounds;
         // Empty text has zero-size bounds, so the title rect's left edge and centre are used
         // instead.
-        var rightEdge = last.size.x > 0f ? last.max.x : title.rectTransform.rect.xMin;
-        var localY = last.size.y > 0f ? last.center.y : title.rectTransform.rect.center.y;
+        var rightEdge = bounds.size.x > 0f ? bounds.max.x : title.rectTransform.rect.xMin;
+        var localY = bounds.size.y > 0f ? bounds.center.y : title.rectTransform.rect.center.y;
         var anchor = title.rectTransform.TransformPoint(new Vector3(rightEdge, localY, 0f));
 
         // The box's left edge a gap past the title, centred on the title's text.

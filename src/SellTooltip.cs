@@ -71,8 +71,8 @@ namespace BetterTraders
                 : null;
             if (source != null && source.m_tooltipPrefab != null) return prefab = source.m_tooltipPrefab;
 
-            foreach (var tooltip in Resources.FindObjectsOfTypeAll<UITooltip>())
-                if (tooltip != null && tooltip.m_tooltipPrefab != null) return prefab = tooltip.m_tooltipPrefab;
+            foreach (var candidate in Resources.FindObjectsOfTypeAll<UITooltip>())
+                if (candidate != null && candidate.m_tooltipPrefab != null) return prefab = candidate.m_tooltipPrefab;
             return null;
         }
 
@@ -104,10 +104,10 @@ namespace BetterTraders
             // hovered row's canvas.
             if (tooltip == null || tooltip.transform.parent != parent)
             {
-                GameObject component = Prefab();
-                if (component == null) return;
+                GameObject tooltipPrefab = Prefab();
+                if (tooltipPrefab == null) return;
                 if (tooltip != null) Object.Destroy(tooltip);
-                tooltip = Object.Instantiate(component, parent);
+                tooltip = Object.Instantiate(tooltipPrefab, parent);
                 tooltip.name = "BetterTraders_Tooltip";
                 JatifyStyle.SkinTooltip(tooltip);
                 // The tooltip must never catch the pointer.

@@ -36,13 +36,13 @@ namespace BetterTraders
         {
             // Tried on every store open, but Ensure acts only once.
             JatifySellPatch.Ensure();
-            bool watching = BetterTradersPlugin.IsHaldor(trader);
+            bool atHaldor = BetterTradersPlugin.IsHaldor(trader);
 
             // At Haldor's, with selling on, the sell panel takes the place of
             // Valheim's own button; everywhere else the button stays.
-            SellButtonHolder(__instance)?.SetActive(!watching || !BetterTradersPlugin.SellEnabled.Value);
+            SellButtonHolder(__instance)?.SetActive(!atHaldor || !BetterTradersPlugin.SellEnabled.Value);
 
-            if (watching) SellPanel.Open(__instance);
+            if (atHaldor) SellPanel.Open(__instance);
             else SellPanel.Close();
         }
     }
