@@ -143,7 +143,7 @@ namespace BetterTraders
                 // gives 2. A mask with no listed biome gives -1.
                 if ((biome & BiomeOrder[b]) != 0) return b;
             }
-            return -1;
+            return NoRank;
         }
 
         private static bool TryParseBiome(string text, out Heightmap.Biome biome)
@@ -622,20 +622,20 @@ namespace BetterTraders
                 foreach (Recipe recipe in db.m_recipes)
                 {
                     if (!Usable(recipe) || !skip.Contains(recipe.m_item.name)) continue;
-                    int tier = -1;
-                    string from2 = null;
+                    int tier = NoRank;
+                    string highestIngredient = null;
                     bool known = true;
                     foreach (Piece.Requirement req in recipe.m_resources)
                     {
                         // Requirements with no amount at quality 1 are ignored.
-                        if (req == null || req.m_resItem == null || req.GetAmount(1) <= 0) continue;
+                        if (req == null || req.m_resItem == null || req.GetAmount(BaseQuality) <= 0) continue;
                         int reqTier;
                         // One ingredient without a tier yet blocks the whole recipe for this pass;
                         // a later pass retries it once that ingredient has been derived.
                         if (!tiers.TryGetValue(req.m_resItem.name, out reqTier)) { known = false; break; }
                         // A recipe sits at its highest-tier ingredient: Swamp (2) plus Meadows (0)
                         // gives 2.
-                        if (reqTier > tier) { tier = reqTier; from2 = req.m_resItem.name; }
+                        if (reqTier > tier) { tier = reqTier; highestIngredient = req.m_resItem.name; }
                     }
                     if (!known || tier < 0) continue;
                     int existing;
@@ -644,7 +644,7 @@ namespace BetterTraders
                     if (!raised.TryGetValue(recipe.m_item.name, out existing) || tier < existing)
                     {
                         raised[recipe.m_item.name] = tier;
-                        from[recipe.m_item.name] = "crafted from " + from2;
+                        from[recipe.m_item.name] = "crafted from " + highestIngredient;
                     }
                 }
                 foreach (KeyValuePair<string, int> raise in raised)
@@ -844,8 +844,8 @@ namespace BetterTraders
                     foreach (Piece.Requirement req in recipe.m_resources)
                     {
                         if (req == null || req.m_resItem == null) continue;
-                        // GetAmount(1) is the amount needed at quality 1.
-                        invested += ValueOf(req.m_resItem) * req.GetAmount(1);
+                        // GetAmount(BaseQuality) is the amount needed at quality 1.
+                        invested += ValueOf(req.m_resItem) * req.GetAmount(BaseQuality);
                     }
                     // The value is spread over the recipe's output: inputs worth 10 that make 2
                     // pieces give 5 × CraftMarkup each.
@@ -862,7 +862,7 @@ namespace BetterTraders
                     // An item with no tier is priced at tier 0.
                     int tier = tiers.TryGetValue(name, out int t) ? t : 0;
                     // Items that stack less are worth more per piece.
-                    float size = Mathf.Clamp((float)TypicalStackSize / Mathf.Max(1, shared.m_maxStackSize), CommonestRarity, RarestRarity);
+                    float size = Mathf.Clamp(TypicalStackSize / Mathf.Max(1, shared.m_maxStackSize), CommonestRarity, RarestRarity);
                     value = tierValues[Mathf.Clamp(tier, 0, tierValues.Length - 1)] * size;
                 }
 
@@ -1185,7 +1185,7 @@ namespace BetterTraders
             if (entry.Value <= 0f) return 0;
 
             float upgrades = UpgradeValue(item.m_dropPrefab.name, item.m_quality);
-            int steps = item.m_quality - 1;
+            int steps = item.m_quality - BaseQuality;
             // With no recipe to price upgrades from, each quality step above 1 adds half the base
             // value: a value of 10 at quality 3 adds 10.
             if (upgrades <= 0f && steps > 0) upgrades = entry.Value * UnknownUpgradeShare * steps;
