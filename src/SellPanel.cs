@@ -1034,7 +1034,7 @@ namespace BetterTraders
 
             owner.m_sellEffects.Create(owner.transform.position, Quaternion.identity, null, 1f);
             player.Message(MessageHud.MessageType.TopLeft,
-                Localization.instance.Localize("$msg_sold", new string[] { soldName, price.ToString() }),
+                Localization.instance.Localize("$msg_sold", soldName, price.ToString()),
                 0, feedbackIcon);
 
             if (trader != null)
