@@ -16,9 +16,6 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        // Kept as a value only; nothing here rotates.
-        public Quaternion rotation { get; set; } = Quaternion.identity;
-
         public virtual Vector3 localPosition
         {
             get => localPositionValue;
@@ -130,7 +127,6 @@ namespace UnityEngine
         {
             localPositionValue = source.localPositionValue;
             localScale = source.localScale;
-            rotation = source.rotation;
         }
 
         public Transform Find(string n)
@@ -313,7 +309,6 @@ namespace UnityEngine
         {
             var from = (RectTransform)source;
             localScale = from.localScale;
-            rotation = from.rotation;
             anchorMin = from.anchorMin;
             anchorMax = from.anchorMax;
             pivot = from.pivot;

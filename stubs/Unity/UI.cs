@@ -137,8 +137,6 @@ namespace UnityEngine.UI
         public Color pressedColor;
         public Color selectedColor;
         public Color disabledColor;
-        public float colorMultiplier;
-        public float fadeDuration;
     }
 
     public class Selectable : MonoBehaviour
@@ -165,9 +163,7 @@ namespace UnityEngine.UI
             highlightedColor = new Color(0.96f, 0.96f, 0.96f),
             pressedColor = new Color(0.78f, 0.78f, 0.78f),
             selectedColor = new Color(0.96f, 0.96f, 0.96f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
+            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f)
         };
     }
 
